@@ -365,9 +365,9 @@ namespace Peer.Graph
 
 				PEER_GRAPH_EVENT_DATA eventBase = (PEER_GRAPH_EVENT_DATA)System.Runtime.InteropServices.Marshal.PtrToStructure(pdata, typeof(PEER_GRAPH_EVENT_DATA));
 				IntPtr p;
-				// Assumes a 32-bit process: the event payload starts right after the fixed header,
-				// and casting the pointer to int truncates addresses in a 64-bit process.
-				p = (IntPtr)((int)pdata + Marshal.SizeOf(typeof(PEER_GRAPH_EVENT_DATA)));
+				// The event payload starts right after the fixed header; the address is added up
+				// in 64 bits so that it holds in a 64-bit process.
+				p = (IntPtr)((long)pdata + Marshal.SizeOf(typeof(PEER_GRAPH_EVENT_DATA)));
 				switch (eventBase.eventType)
 				{
 				case PEER_GRAPH_EVENT_TYPE.PEER_GRAPH_EVENT_STATUS_CHANGED:				HandleEventStatusChanged(p);							break;
@@ -424,14 +424,13 @@ namespace Peer.Graph
 			int structSize = Marshal.SizeOf(eventRegs[0]);
 			IntPtr ptr = Marshal.AllocCoTaskMem(eventRegs.Length * structSize);
 			// The registration array is written by hand as consecutive structures because the
-			// native call expects one contiguous block. This pointer arithmetic also assumes
-			// 32-bit addresses.
-			uint destptr = (uint)ptr;
+			// native call expects one contiguous block. The pointer arithmetic is 64-bit.
+			long destptr = (long)ptr;
 			int i;
 			for (i = 0; i < eventRegs.Length; i ++)
 			{
 				Marshal.StructureToPtr(eventRegs[i], (IntPtr)destptr, false);
-				destptr += (uint)structSize;
+				destptr += structSize;
 			}
 
 			// PeerGraphRegisterEvent fills hPeerEvent. A non-zero handle is what later calls test
