@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using PeerChat.Core;
+using Message = PeerChat.Core.Message;
 
 namespace PeerChat.UI
 {

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using PeerChat.Core;
+using Message = PeerChat.Core.Message;
 
 namespace PeerChat.UI
 {
