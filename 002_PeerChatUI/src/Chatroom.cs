@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Text;
+using System.Threading;
 using Microsoft.Ink;
 using Peer.Graph;
 
@@ -63,6 +64,8 @@ namespace PeerChat.Core
         private const uint PEER_E_DATABASE_ALREADY_PRESENT = 0x80630305;
 
         private PeerGraph graph;
+        /// <summary>The joining thread's context (the UI thread's), where records are handled</summary>
+        private SynchronizationContext context;
         private Guid presence;
         /// <summary>The present users by the id of their presence record</summary>
         private Hashtable users = new Hashtable();
@@ -93,6 +96,7 @@ namespace PeerChat.Core
                 if ((uint)e.HResult != PEER_E_DATABASE_ALREADY_PRESENT)
                     throw;
             }
+            context = SynchronizationContext.Current;
             graph = new PeerGraph(room);
             graph.RecordChanged += new PeerGraph.RecordChangedHandler(graph_RecordChanged);
             graph.Open(null, user.Name);
@@ -130,7 +134,19 @@ namespace PeerChat.Core
             return graph.AddRecord(record);
         }
 
+        /// <summary>
+        /// Handles the change on the joining thread where it has a context, so that Users and the
+        /// events raised for it change in step as that thread sees them.
+        /// </summary>
         private void graph_RecordChanged(object sender, PeerGraphRecordChangedEventArgs e)
+        {
+            if (context != null)
+                context.Post(delegate { OnRecordChanged((PeerGraph)sender, e); }, null);
+            else
+                OnRecordChanged((PeerGraph)sender, e);
+        }
+
+        private void OnRecordChanged(PeerGraph sender, PeerGraphRecordChangedEventArgs e)
         {
             if (e.ChangeType == PeerRecordChangeType.Deleted)
             {
@@ -149,7 +165,7 @@ namespace PeerChat.Core
             byte[] data;
             try
             {
-                data = ((PeerGraph)sender).GetRecord(e.RecordId).Data;
+                data = sender.GetRecord(e.RecordId).Data;
             }
             catch (PeerGraphException)
             {
