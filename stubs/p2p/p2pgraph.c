@@ -197,23 +197,25 @@ static void post_record(Graph *g, int change, Rec *r)
 	}
 }
 
-/* Sets Mono wait handles from a thread of its own, attached to Mono only around the call. */
+/* Sets Mono wait handles from a thread of its own, attached to Mono only around the call. Its
+ * thread info goes too: left registered, it hangs every later GC under hybrid suspend (seen). */
 static void set_event(void *h)
 {
 	typedef void *(*fn)();
-	static fn attach, root, detach, corlib, cls, method, invoke;
+	static fn attach, root, detach, corlib, cls, method, invoke, forget;
 	static void *set;
 	if (!attach) {
 		attach = (fn)dlsym(RTLD_DEFAULT, "mono_thread_attach"); root = (fn)dlsym(RTLD_DEFAULT, "mono_get_root_domain");
 		detach = (fn)dlsym(RTLD_DEFAULT, "mono_thread_detach"); corlib = (fn)dlsym(RTLD_DEFAULT, "mono_get_corlib");
 		cls = (fn)dlsym(RTLD_DEFAULT, "mono_class_from_name"); method = (fn)dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name");
-		invoke = (fn)dlsym(RTLD_DEFAULT, "mono_runtime_invoke");
+		invoke = (fn)dlsym(RTLD_DEFAULT, "mono_runtime_invoke"); forget = (fn)dlsym(RTLD_DEFAULT, "mono_thread_info_detach");
 	}
 	void *thread = attach(root());
 	if (!set) set = method(cls(corlib(), "System.Threading", "NativeEventCalls"), "SetEvent_internal", 1);
 	void *args[] = { &h };
 	invoke(set, NULL, args, NULL);
 	detach(thread);
+	forget();
 }
 static void *signaler(void *unused)
 {
