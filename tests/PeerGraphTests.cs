@@ -193,7 +193,7 @@ namespace PeerChat.Tests
             Assert.Equal(PeerConnectionType.Direct, toAlice.Connection.Type);
             Guid type = Guid.NewGuid();
             toAlice.SendData(type, "hi");
-            toAlice.SendData(type, new MemoryStream(new byte[] { 1, 2, 3 }));
+            toAlice.SendData(type, new MemoryStream(new byte[] { 0, 1, 2, 3 }) { Position = 1 });
             WaitFor(() => received.Count == 2);
             Assert.Equal("hi\0", Encoding.Unicode.GetString(received[0].Data));
             Assert.Equal(type, received[0].Type);

@@ -441,6 +441,7 @@ namespace Peer.Graph
 				eventRegs.Length,
 				(IntPtr)ptr,
 				out hPeerEvent);
+			Marshal.FreeCoTaskMem(ptr);
 
 			if (hr != 0)
 				Marshal.ThrowExceptionForHR((int)hr);
@@ -456,6 +457,8 @@ namespace Peer.Graph
 			//Kill the event waiter
 			PeerGraphNative.PeerGraphUnregisterEvent(hPeerEvent);
 			hPeerEvent = IntPtr.Zero;
+			Handle.Unregister(null);
+			Handle = null;
 		}
 
 		private IPEndPoint DiscoverAddress()
@@ -772,6 +775,7 @@ namespace Peer.Graph
 					// Every read refreshes the cached properties from the native graph, replacing
 					// any value set while the graph was closed.
 					properties = new PeerGraphProperties((PEER_GRAPH_PROPERTIES)Marshal.PtrToStructure(propPtr, typeof(PEER_GRAPH_PROPERTIES)));
+					PeerGraphNative.PeerGraphFreeData(propPtr);
 				}
 				return properties;
 			}
@@ -907,6 +911,7 @@ namespace Peer.Graph
 				typePtr,
 				(UInt32)Length,
 				Data);
+			Marshal.FreeHGlobal(typePtr);
 			if (hr != 0)
 				throw new PeerGraphException(hr);
 		}
@@ -1124,7 +1129,14 @@ namespace Peer.Graph
 			// The length is in bytes for UTF-16 and includes the terminator. For example, "hi"
 			// gives (2+1)*2 = 6.
 			Int32 dataLen = (Message.Length + 1) * 2;
-			graph.SendData(connectionId, Type, dataLen, dataPtr);
+			try
+			{
+				graph.SendData(connectionId, Type, dataLen, dataPtr);
+			}
+			finally
+			{
+				Marshal.FreeHGlobal(dataPtr);
+			}
 		}
 
 		/// <summary>
@@ -1138,14 +1150,22 @@ namespace Peer.Graph
 		/// <param name="Data">The stream of data to send</param>
 		public void SendData(Guid Type, Stream Data)
 		{
-			// The stream is read from its current position but sized by its full Length. Streams
-			// over 2 GB overflow the cast.
-			int dataLen = (int)Data.Length;
-			byte[] bytes = new byte[dataLen];
-			Data.Read(bytes, 0, dataLen);
+			// The stream is sent from its current position to its end, however many reads that
+			// takes.
+			MemoryStream rest = new MemoryStream();
+			Data.CopyTo(rest);
+			byte[] bytes = rest.ToArray();
+			int dataLen = bytes.Length;
 			IntPtr dataPtr = Marshal.AllocHGlobal(dataLen);
 			Marshal.Copy(bytes, 0, dataPtr, dataLen);
-			graph.SendData(connectionId, Type, dataLen, dataPtr);
+			try
+			{
+				graph.SendData(connectionId, Type, dataLen, dataPtr);
+			}
+			finally
+			{
+				Marshal.FreeHGlobal(dataPtr);
+			}
 		}
 	}
 
