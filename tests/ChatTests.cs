@@ -54,6 +54,8 @@ namespace PeerChat.Tests
         {
             Chatroom alice = Join("alice"), bob = Join("bob");
             Msg_History aliceHistory = new Msg_History(), bobHistory = new Msg_History();
+            // Alice's history is switched from Bob's room to hers: Bob's room must no longer reach it.
+            aliceHistory.SetChatRoom(bob);
             aliceHistory.SetChatRoom(alice);
             bobHistory.SetChatRoom(bob);
             Send_Message_Control send = new Send_Message_Control();
@@ -109,8 +111,19 @@ namespace PeerChat.Tests
             Whiteboard bobBoard = new Whiteboard();
             aliceBoard.SetChatRoom(alice);
             bobBoard.SetChatRoom(bob);
-            aliceBoard.Draw(new Point(10, 10), new Point(20, 30), new Point(40, 20));
-            PeerGraphTests.WaitFor(() => bobBoard.Ink.Strokes.Count == 1);
+            // Bob's board has a window that, as Windows checks under a debugger, refuses calls from
+            // other threads: the room's events must reach it on this one.
+            bobBoard.CreateControl();
+            Control.CheckForIllegalCrossThreadCalls = true;
+            try
+            {
+                aliceBoard.Draw(new Point(10, 10), new Point(20, 30), new Point(40, 20));
+                PeerGraphTests.WaitFor(() => bobBoard.Ink.Strokes.Count == 1);
+            }
+            finally
+            {
+                Control.CheckForIllegalCrossThreadCalls = false;
+            }
             Assert.Equal(new[] { new Point(10, 10), new Point(20, 30), new Point(40, 20) }, bobBoard.Ink.Strokes[0]);
         }
 

@@ -19,11 +19,11 @@ namespace PeerChat.UI
         }
 
         /// <summary>
-        /// Subscribes to NewChatRecord on every call; setting the same room twice shows each
-        /// message twice.
+        /// Leaves the room set before and shows the messages of this one.
         /// </summary>
         public void SetChatRoom(Chatroom room)
         {
+            m_chat_room.NewChatRecord -= new Chatroom.RecordEventHandler(m_chat_room_NewMessage);
             m_chat_room = room;
             m_cr_set = true;            
             m_chat_room.NewChatRecord +=new Chatroom.RecordEventHandler(m_chat_room_NewMessage);

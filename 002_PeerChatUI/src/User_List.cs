@@ -29,11 +29,12 @@ namespace PeerChat.UI
         }
 
         /// <summary>
-        /// Each call adds another pair of handlers, so calling it twice with the same room makes
-        /// every join and leave reach the list twice.
+        /// Moves the pair of handlers from the room set before to this one.
         /// </summary>
         public void SetChatRoom(Chatroom CR)
         {
+            m_chat_room.UserJoined -= new Chatroom.UserEventHandler(m_chat_room_UserJoined);
+            m_chat_room.UserLeft -= new Chatroom.UserEventHandler(m_chat_room_UserLeft);
             m_chat_room = CR;
             m_cr_set = true;
             m_chat_room.UserJoined += new Chatroom.UserEventHandler(m_chat_room_UserJoined);

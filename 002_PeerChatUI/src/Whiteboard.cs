@@ -30,6 +30,7 @@ namespace PeerChat.UI
 
         public void SetChatRoom(Chatroom room)
         {
+            m_chat_room.NewInkRecord -= new Chatroom.InkEventHandler(m_chat_room_NewInk);
             m_chat_room = room;
             m_cr_set = true;
             m_chat_room.NewInkRecord += new Chatroom.InkEventHandler(m_chat_room_NewInk);
@@ -42,6 +43,13 @@ namespace PeerChat.UI
 
         public void Add_Ink_to_Picture(InkClass ink)
         {
+            // Marshals to the UI thread so room events from other threads can replace the ink.
+            if (this.InvokeRequired)
+            {
+                InkCallback d = new InkCallback(Add_Ink_to_Picture);
+                this.Invoke(d, new object[] { ink });
+                return;
+            }
             // InkEnabled must be false while Ink is assigned; the control refuses a new Ink object
             // while collecting.
             this.InkEnabled = false;
