@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using PeerChat.Core;
 using PeerChat.UI;
 using Xunit;
+using SynchronizationContext = System.Threading.SynchronizationContext;
 
 namespace PeerChat.Tests
 {
@@ -37,6 +38,10 @@ namespace PeerChat.Tests
         [Fact]
         public void EveryUserListShowsEachPresentUserOnceAndDropsOneWhoLeft()
         {
+            // As in the program, the rooms handle their records on the thread that joins them and
+            // fills the lists; elsewhere a join could reach a list while DoUpdate fills it.
+            SynchronizationContext outer = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             Chatroom alice = Join("alice"), bob = Join("bob");
             User_List aliceList = new User_List(), bobList = new User_List();
             aliceList.SetChatRoom(alice);
@@ -47,6 +52,7 @@ namespace PeerChat.Tests
             bob.Leave();
             PeerGraphTests.WaitFor(() => Lines(aliceList) == "alice");
             Assert.Equal(new[] { "alice" }, alice.Users.Cast<User>().Select(u => u.Name));
+            SynchronizationContext.SetSynchronizationContext(outer);
         }
 
         [Fact]
