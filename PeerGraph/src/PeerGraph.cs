@@ -51,7 +51,7 @@ namespace Peer.Graph
 		IntPtr	hGraph = IntPtr.Zero;
 		/// <summary>The graph properties</summary>
 		PeerGraphProperties properties;
-		/// <summary>IdentityID, if a listening connection is up</summary>
+		/// <summary>Id of the connection that Connect started, until its outcome arrives</summary>
 		Int64 connectionId = 0;
 		/// <summary>Active list of connections</summary>
 		Hashtable OpenConnections = new Hashtable();
@@ -104,7 +104,7 @@ namespace Peer.Graph
 
 		private void HandleEventSynchronized(IntPtr evptr)
 		{
-			PEER_EVENT_SYNCHRONIZED_DATA eventData =	(PEER_EVENT_SYNCHRONIZED_DATA)System.Runtime.InteropServices.Marshal.PtrToStructure(evptr, typeof(PEER_EVENT_SYNCHRONIZED_DATA));
+			PEER_EVENT_SYNCHRONIZED_DATA eventData =	(PEER_EVENT_SYNCHRONIZED_DATA)Marshal.PtrToStructure(evptr, typeof(PEER_EVENT_SYNCHRONIZED_DATA));
 			PeerGraphSynchronizedEventArgs args = new PeerGraphSynchronizedEventArgs(eventData.recordType);
 			if (GraphSynchronizedEvent != null)
 				GraphSynchronizedEvent(this, args);
@@ -178,7 +178,7 @@ namespace Peer.Graph
 		/// <summary>Handle signaled peer connection event</summary>
 		private void HandleEventConnectionChanged(IntPtr evptr, PeerConnectionType type)
 		{
-			PEER_EVENT_CONNECTION_CHANGE_DATA eventData = (PEER_EVENT_CONNECTION_CHANGE_DATA)System.Runtime.InteropServices.Marshal.PtrToStructure(evptr, typeof(PEER_EVENT_CONNECTION_CHANGE_DATA));
+			PEER_EVENT_CONNECTION_CHANGE_DATA eventData = (PEER_EVENT_CONNECTION_CHANGE_DATA)Marshal.PtrToStructure(evptr, typeof(PEER_EVENT_CONNECTION_CHANGE_DATA));
 			// A change on the connection started by Connect is never reported to subscribers. Any
 			// outcome makes the graph listen instead, and the id is then cleared so later events
 			// cannot match it.
@@ -241,7 +241,7 @@ namespace Peer.Graph
 		/// <summary>Handle DataReceived events</summary>
 		private void HandleEventIncomingData(IntPtr evptr)
 		{
-			PEER_EVENT_INCOMING_DATA eventData = (PEER_EVENT_INCOMING_DATA)System.Runtime.InteropServices.Marshal.PtrToStructure(evptr, typeof(PEER_EVENT_INCOMING_DATA));
+			PEER_EVENT_INCOMING_DATA eventData = (PEER_EVENT_INCOMING_DATA)Marshal.PtrToStructure(evptr, typeof(PEER_EVENT_INCOMING_DATA));
 			// The table is keyed by boxed Int64. A lookup with any other numeric type finds
 			// nothing, and an unknown id yields null and the data is ignored.
 			PeerOpenConnection OpenConnection = (PeerOpenConnection)OpenConnections[eventData.ullConnectionId];
@@ -294,7 +294,7 @@ namespace Peer.Graph
 		/// <summary>Handle peer connected, disconnected events</summary>
 		private void HandleEventPeerChanged(IntPtr evptr)
 		{
-			PEER_EVENT_NODE_CHANGE_DATA eventData = (PEER_EVENT_NODE_CHANGE_DATA)System.Runtime.InteropServices.Marshal.PtrToStructure(evptr, typeof(PEER_EVENT_NODE_CHANGE_DATA));
+			PEER_EVENT_NODE_CHANGE_DATA eventData = (PEER_EVENT_NODE_CHANGE_DATA)Marshal.PtrToStructure(evptr, typeof(PEER_EVENT_NODE_CHANGE_DATA));
 			// An update with node id 0 refers to the local node, whose address may have changed,
 			// so the address is re-registered and no PeerUpdated event is raised.
 			if (eventData.changeType == PeerNodeAction.Updated && eventData.ullNodeId == 0)
@@ -335,7 +335,7 @@ namespace Peer.Graph
 
 		private void HandleEventRecordChanged(IntPtr evptr)
 		{
-			PEER_EVENT_RECORD_CHANGE_DATA eventData = (PEER_EVENT_RECORD_CHANGE_DATA)System.Runtime.InteropServices.Marshal.PtrToStructure(evptr, typeof(PEER_EVENT_RECORD_CHANGE_DATA));
+			PEER_EVENT_RECORD_CHANGE_DATA eventData = (PEER_EVENT_RECORD_CHANGE_DATA)Marshal.PtrToStructure(evptr, typeof(PEER_EVENT_RECORD_CHANGE_DATA));
 			PeerGraphRecordChangedEventArgs args = new PeerGraphRecordChangedEventArgs(eventData.changeType, eventData.recordId, eventData.recordType);
 			if (RecordChangedEvent != null)
 				RecordChangedEvent(this, args);
@@ -345,7 +345,7 @@ namespace Peer.Graph
 
 
 		/// <summary>Handle peer events</summary>
-		private void PeerEventWorker(Object xdata, bool timedOut)
+		private void PeerEventWorker(Object state, bool timedOut)
 		{
 			// Several events can queue up behind a single signal of the auto-reset event, so the
 			// worker keeps pulling until the queue reports none left.
@@ -363,11 +363,10 @@ namespace Peer.Graph
 				if (hr != 0)
 					Marshal.ThrowExceptionForHR((int)hr);
 
-				PEER_GRAPH_EVENT_DATA eventBase = (PEER_GRAPH_EVENT_DATA)System.Runtime.InteropServices.Marshal.PtrToStructure(pdata, typeof(PEER_GRAPH_EVENT_DATA));
-				IntPtr p;
+				PEER_GRAPH_EVENT_DATA eventBase = (PEER_GRAPH_EVENT_DATA)Marshal.PtrToStructure(pdata, typeof(PEER_GRAPH_EVENT_DATA));
 				// The event payload starts right after the fixed header; the address is added up
 				// in 64 bits so that it holds in a 64-bit process.
-				p = (IntPtr)((long)pdata + Marshal.SizeOf(typeof(PEER_GRAPH_EVENT_DATA)));
+				IntPtr p = (IntPtr)((long)pdata + Marshal.SizeOf(typeof(PEER_GRAPH_EVENT_DATA)));
 				switch (eventBase.eventType)
 				{
 				case PEER_GRAPH_EVENT_TYPE.PEER_GRAPH_EVENT_STATUS_CHANGED:				HandleEventStatusChanged(p);							break;
@@ -426,8 +425,7 @@ namespace Peer.Graph
 			// The registration array is written by hand as consecutive structures because the
 			// native call expects one contiguous block. The pointer arithmetic is 64-bit.
 			long destptr = (long)ptr;
-			int i;
-			for (i = 0; i < eventRegs.Length; i ++)
+			for (int i = 0; i < eventRegs.Length; i ++)
 			{
 				Marshal.StructureToPtr(eventRegs[i], (IntPtr)destptr, false);
 				destptr += structSize;
@@ -439,14 +437,12 @@ namespace Peer.Graph
 				hGraph,
 				evtGraph.Handle,
 				eventRegs.Length,
-				(IntPtr)ptr,
+				ptr,
 				out hPeerEvent);
 			Marshal.FreeCoTaskMem(ptr);
 
 			if (hr != 0)
 				Marshal.ThrowExceptionForHR((int)hr);
-
-			return;
 		}
 
 		private void UnregisterForEvents()
@@ -486,7 +482,7 @@ namespace Peer.Graph
 			if (remote != null)
 			{
 				PEER_ADDRESS connectTo = new PEER_ADDRESS();
-				connectTo.dwSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(PEER_ADDRESS));
+				connectTo.dwSize = Marshal.SizeOf(typeof(PEER_ADDRESS));
 				// The lookup result is copied into an IPv6-style address block. The family is
 				// taken from the endpoint, and the port is stored as it stands, without a
 				// byte-order conversion.
@@ -609,7 +605,7 @@ namespace Peer.Graph
 
 		public static void Delete(String GraphName, String Identity, String DatabaseName)
 		{
-			uint	hr = Peer.Graph.PeerGraphNative.PeerGraphDelete(
+			uint	hr = PeerGraphNative.PeerGraphDelete(
 				GraphName,
 				Identity,
 				DatabaseName);
@@ -659,7 +655,7 @@ namespace Peer.Graph
 			if (hGraph != IntPtr.Zero)
 				Close();
 
-			uint	hr = Peer.Graph.PeerGraphNative.PeerGraphOpen(
+			uint	hr = PeerGraphNative.PeerGraphOpen(
 				properties.GraphName,
 				Identity,
 				DatabaseName,
