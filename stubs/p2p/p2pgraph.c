@@ -202,20 +202,20 @@ static void post_record(Graph *g, int change, Rec *r)
 static void set_event(void *h)
 {
 	typedef void *(*fn)();
-	static fn attach, root, detach, corlib, cls, method, invoke, forget;
+	static fn attach, root, detach, corlib, cls, method, invoke, info_detach;
 	static void *set;
 	if (!attach) {
 		attach = (fn)dlsym(RTLD_DEFAULT, "mono_thread_attach"); root = (fn)dlsym(RTLD_DEFAULT, "mono_get_root_domain");
 		detach = (fn)dlsym(RTLD_DEFAULT, "mono_thread_detach"); corlib = (fn)dlsym(RTLD_DEFAULT, "mono_get_corlib");
 		cls = (fn)dlsym(RTLD_DEFAULT, "mono_class_from_name"); method = (fn)dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name");
-		invoke = (fn)dlsym(RTLD_DEFAULT, "mono_runtime_invoke"); forget = (fn)dlsym(RTLD_DEFAULT, "mono_thread_info_detach");
+		invoke = (fn)dlsym(RTLD_DEFAULT, "mono_runtime_invoke"); info_detach = (fn)dlsym(RTLD_DEFAULT, "mono_thread_info_detach");
 	}
 	void *thread = attach(root());
 	if (!set) set = method(cls(corlib(), "System.Threading", "NativeEventCalls"), "SetEvent_internal", 1);
 	void *args[] = { &h };
 	invoke(set, NULL, args, NULL);
 	detach(thread);
-	forget();
+	info_detach();
 }
 static void *signaler(void *unused)
 {
@@ -669,7 +669,7 @@ static void *acceptor(void *arg)
 	Graph *g = arg;
 	int lfd = g->lfd, fd;
 	while ((fd = accept(lfd, NULL, NULL)) >= 0) {
-		LOCK(g);
+		pthread_mutex_lock(&mu);
 		conn_add(g, fd, 0, 0);
 		pthread_mutex_unlock(&mu);
 	}
